@@ -1,0 +1,18 @@
+namespace Sydabex.ForsakenPowerHotbar
+{
+    /// <summary>
+    /// Stored as a setting, so the numbers must stay fixed.
+    /// </summary>
+    public enum PowerMode
+    {
+        /// <summary>
+        /// Only the selected unlocked power is passive.
+        /// </summary>
+        One = 0,
+        All = 1,
+        /// <summary>
+        /// Power is activated the normal way.
+        /// </summary>
+        Vanilla = 2
+    }
+}
