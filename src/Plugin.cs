@@ -132,7 +132,7 @@ public sealed class Plugin : BaseUnityPlugin
             Settings.Enabled.SettingChanged -= SettingsChanged;
             Settings.Mode.SettingChanged -= SettingsChanged;
         }
-        _harmony?.UnpatchSelf();
+        _harmony?.UnpatchAll(_harmony.Id);
         Instance = null;
     }
 }
