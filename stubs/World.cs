@@ -7,15 +7,23 @@ using UnityEngine;
 
 public static class World
 {
-    static readonly (string Power, string Trophy, string Text, string Stat, string Value)[] Bosses =
+    /// <summary>Each power's effect text and stats ("name value" lines joined by '|').</summary>
+    static readonly (string Power, string Trophy, string Text, string Stats)[] Bosses =
     {
-        ("GP_Eikthyr", "TrophyEikthyr", "Thunder in your stride: you keep going long after others tire.", "runstamina", "-60%"),
-        ("GP_TheElder", "TrophyTheElder", "The forest answers: wood and stone give way and wounds close.", "woodcutting", "+60%"),
-        ("GP_Bonemass", "TrophyBonemass", "Hard as old bone: blows that land on you lose their weight.", "physical", "-50%"),
-        ("GP_Moder", "TrophyDragonQueen", "The wind turns to your sails and the cold cannot reach you.", "frost", "-50%"),
-        ("GP_Yagluth", "TrophyGoblinKing", "Storm and soil obey you, and your strikes fall heavier.", "lightning", "-50%"),
-        ("GP_Queen", "TrophySeekerQueen", "Your magic returns quickly and you move unheard.", "eitrregen", "+60%"),
-        ("GP_Fader", "TrophyFader", "The fire within: you stand firm and heat cannot harm you.", "fire", "-50%")
+        ("GP_Eikthyr", "TrophyEikthyr", "Thunder in your stride: you keep going long after others tire, on land and in the water.",
+            "Run stamina -60%|Jump stamina -60%|Swim stamina -60%"),
+        ("GP_TheElder", "TrophyTheElder", "The forest answers you: wood and stone give way quickly and your wounds close on their own.",
+            "Woodcutting +60%|Mining +60%|Health regen +50%"),
+        ("GP_Bonemass", "TrophyBonemass", "Hard as old bone: the blows that land on you lose much of their weight.",
+            "Physical damage taken -50%|Block stamina -40%"),
+        ("GP_Moder", "TrophyDragonQueen", "The wind turns to fill your sails, and the cold of the mountains cannot reach you.",
+            "Tailwind on sails|Carry weight +100|Frost damage taken -50%"),
+        ("GP_Yagluth", "TrophyGoblinKing", "Storm and soil obey you, and every strike you make falls heavier than before.",
+            "Lightning damage taken -50%|Farming +60%|Damage +10%"),
+        ("GP_Queen", "TrophySeekerQueen", "Your magic comes back quickly and you move through the dark unheard.",
+            "Eitr regen +60%|Sneak stamina -100%|Poison damage taken -50%"),
+        ("GP_Fader", "TrophyFader", "The fire within: you stand firm against any blow and heat cannot harm you.",
+            "Adrenaline gain +50%|Stagger limit +50%|Fire damage taken -50%")
     };
 
     static long s_session;
@@ -46,14 +54,22 @@ public static class World
             var boss = Bosses[i];
             string key = boss.Power.ToLowerInvariant();
             Localization.instance.AddWord(key, boss.Text);
-            Localization.instance.AddWord("se_" + boss.Stat, char.ToUpper(boss.Stat[0]) + boss.Stat.Substring(1));
+            string tooltip = $"${key}\n";
+            foreach (string stat in boss.Stats.Split('|'))
+            {
+                // "Run stamina -60%" becomes "$se_runstamina: <color=orange>-60%</color>".
+                int split = stat.LastIndexOf(' ');
+                string token = "se_" + stat.Substring(0, split).Replace(" ", "").ToLowerInvariant();
+                Localization.instance.AddWord(token, stat.Substring(0, split));
+                tooltip += $"\n${token}: <color=orange>{stat.Substring(split + 1)}</color>";
+            }
             var effect = new StatusEffect
             {
                 name = boss.Power,
                 m_ttl = 300f,
                 m_cooldown = 1200f,
                 m_icon = new Sprite(),
-                m_tooltip = $"${key}\n\n$se_{boss.Stat}: <color=orange>{boss.Value}</color>"
+                m_tooltip = tooltip
             };
             ObjectDB.instance.m_StatusEffects.Add(effect);
             Stones[boss.Trophy] = Place(Stone("BossStone_" + boss.Power.Substring(3), effect), i % 3, i < 3);
