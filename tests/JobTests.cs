@@ -75,6 +75,7 @@ public class JobTests : PluginTest
         UnlockEikthyr();
         Player.SetGuardianPower("GP_Eikthyr");
         StatusEffect added = Player.GetSEMan().GetStatusEffects().Single();
+        Assert.Equal(0f, added.m_ttl);
         Frames(600);
         Assert.Equal(new[] { "GP_Eikthyr:0" }, Effects(Player));
 

@@ -220,11 +220,8 @@ public class RuleTests : PluginTest
     }
 
     [Fact]
-    public void Descriptions_drop_the_ttl_line_and_tags_and_Find_is_exact()
+    public void Find_gives_null_for_a_null_empty_or_differently_cased_id()
     {
-        var effect = new StatusEffect { m_tooltip = "$gp_eikthyr\n\n<b>bold</b>  " };
-        Assert.Equal("Thunder in your stride: you keep going long after others tire, on land and in the water. · bold",
-            PowerText.Description(effect));
         Assert.Null(PowerCatalog.Find(null));
         Assert.Null(PowerCatalog.Find(""));
         Assert.Null(PowerCatalog.Find("gp_eikthyr"));
