@@ -13,7 +13,6 @@ namespace UnityEngine
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 zero => default;
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
-        public override string ToString() => $"({x:0.#}, {y:0.#})";
     }
 
     public struct Vector3
@@ -22,7 +21,6 @@ namespace UnityEngine
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public static Vector3 zero => default;
         public static Vector3 one => new Vector3(1f, 1f, 1f);
-        public override string ToString() => $"({x:0.#}, {y:0.#}, {z:0.#})";
     }
 
     public struct Quaternion

@@ -90,7 +90,6 @@ public class ItemDrop : MonoBehaviour
 
         public class SharedData
         {
-            public string m_name;
             public Attack m_attack = new Attack();
         }
     }
@@ -139,13 +138,16 @@ public class Humanoid : Character
         return true;
     }
 
-    /// <summary>An attack lasts half a second.</summary>
+    /// <summary>An attack, with its draw, lasts half a second.</summary>
     protected void UpdateAttack(float dt)
     {
         if (m_attackDrawTime >= 0f)
             m_attackDrawTime += dt;
         if (m_currentAttack == null || (m_currentAttack.m_time += dt) < 0.5f)
             return;
+        if (!string.IsNullOrEmpty(m_currentAttack.m_drawAnimationState))
+            GetComponent<ZSyncAnimation>().SetBool(m_currentAttack.m_drawAnimationState, false);
+        m_attackDrawTime = -1f;
         m_previousAttack = m_currentAttack;
         m_currentAttack = null;
     }
@@ -449,8 +451,6 @@ public class ZDOMan
         m_objectsByID[zdo.m_uid] = zdo;
         return zdo;
     }
-
-    public void DestroyZDO(ZDO zdo) => m_objectsByID.Remove(zdo.m_uid);
 
     public ZDO GetZDO(ZDOID id) => m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
 

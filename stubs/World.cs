@@ -87,7 +87,6 @@ public static class World
         go.AddComponent<ZSyncAnimation>();
         go.AddComponent<PlayerController>();
         player.m_rightItem = new ItemDrop.ItemData();
-        player.m_rightItem.m_shared.m_name = "Bow";
         player.m_rightItem.m_shared.m_attack.m_drawAnimationState = "bow_aim";
         Player.m_localPlayer = player;
         player.OnSpawned();
