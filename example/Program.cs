@@ -2,7 +2,6 @@
 // reads typed commands from standard input, one a line (see README.md).
 using System;
 using System.Linq;
-using Sydabex.ForsakenPowerHotbar;
 using UnityEngine;
 using Object = UnityEngine.Object;
 

@@ -1,6 +1,5 @@
 using System.Linq;
 using BepInEx.Configuration;
-using Sydabex.ForsakenPowerHotbar;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using Sydabex.ForsakenPowerHotbar;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;

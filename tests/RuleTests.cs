@@ -1,5 +1,4 @@
 using System.Linq;
-using Sydabex.ForsakenPowerHotbar;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -172,18 +171,19 @@ public class RuleTests : PluginTest
         UnlockEikthyr();
         Player.SetGuardianPower("GP_Eikthyr");
         Press(KeyCode.F8);
-        Assert.Equal(460f * 1.35f, Engine.Drawn.First(c => c.Kind == "window").Rect.width, 1);
+        Rect window = Engine.Drawn.First(c => c.Kind == "window").Rect;
+        Assert.Equal(460f * 1.35f, window.width, 1);
         float fader = Drawn("Fader").Rect.y;
         Engine.Queue(EventType.ScrollWheel, Engine.Drawn.Last(c => c.Kind == "scroll").Rect.center, new Vector2(0f, 50f));
         Frames(1);
         Assert.True(Drawn("Fader").Rect.y < fader);
 
-        Vector2 from = Drawn("FORSAKEN POWERS").Rect.center, by = new Vector2(-3000f, 3000f);
+        Vector2 from = new Vector2(window.x + 10f, window.y + 10f), by = new Vector2(-3000f, 3000f);
         Engine.Queue(EventType.MouseDown, from);
         Engine.Queue(EventType.MouseDrag, from + by, by);
         Engine.Queue(EventType.MouseUp, from + by);
         Frames(1);
-        Rect window = Engine.Drawn.First(c => c.Kind == "window").Rect;
+        window = Engine.Drawn.First(c => c.Kind == "window").Rect;
         Assert.Equal(12f * 1.35f, window.x, 1);
         Assert.Equal(Screen.height - 12f * 1.35f, window.yMax, 1);
     }
