@@ -83,7 +83,7 @@ static class Program
         return true;
     }
 
-    /// <summary>Clicks the centre of the drawn control whose text is the given one, or else holds it.</summary>
+    /// <summary>Clicks the centre of the drawn control whose text is the given one, or else contains it.</summary>
     static void Click(string text)
     {
         GUI.Drawn control = Engine.Drawn.FirstOrDefault(c => c.Text == text) ??
