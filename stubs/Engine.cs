@@ -177,8 +177,8 @@ namespace UnityEngine
 
     public class GameObject : Object
     {
-        internal readonly List<Component> Components = new List<Component>();
-        internal readonly List<GameObject> Children = new List<GameObject>();
+        internal List<Component> Components = new List<Component>();
+        internal List<GameObject> Children = new List<GameObject>();
         internal GameObject parent;
 
         public GameObject(string name = "GameObject")
@@ -221,13 +221,10 @@ namespace UnityEngine
         internal override Object Copy(Dictionary<Object, Object> map)
         {
             var copy = (GameObject)base.Copy(map);
-            SetList(copy, "Components", Components.Select(c => (Component)c.Copy(map)).ToList());
-            SetList(copy, "Children", Children.Select(c => (GameObject)c.Copy(map)).ToList());
+            copy.Components = Components.Select(c => (Component)c.Copy(map)).ToList();
+            copy.Children = Children.Select(c => (GameObject)c.Copy(map)).ToList();
             return copy;
         }
-
-        static void SetList<T>(GameObject copy, string field, List<T> items) =>
-            typeof(GameObject).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(copy, items);
     }
 
     public class Component : Object

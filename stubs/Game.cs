@@ -61,14 +61,21 @@ public class SEMan
 
     public bool RemoveStatusEffect(int nameHash, bool quiet = false) => RemoveStatusEffect(GetStatusEffect(nameHash), quiet);
 
-    public bool RemoveStatusEffect(StatusEffect se, bool quiet = false) => se != null && m_statusEffects.Remove(se);
+    public bool RemoveStatusEffect(StatusEffect se, bool quiet = false)
+    {
+        if (se == null || !m_statusEffects.Remove(se))
+            return false;
+        Object.Destroy(se);
+        return true;
+    }
 
     /// <summary>Ages the effects and drops those whose ttl ran out.</summary>
     public void Update(float dt)
     {
         foreach (StatusEffect se in m_statusEffects)
             se.m_time += dt;
-        m_statusEffects.RemoveAll(se => se.m_ttl > 0f && se.m_time >= se.m_ttl);
+        foreach (StatusEffect se in m_statusEffects.FindAll(se => se.m_ttl > 0f && se.m_time >= se.m_ttl))
+            RemoveStatusEffect(se);
     }
 }
 
