@@ -1,5 +1,4 @@
 using System;
-using BepInEx.Logging;
 using UnityEngine;
 
 namespace Sydabex.ForsakenPowerHotbar
@@ -17,7 +16,7 @@ namespace Sydabex.ForsakenPowerHotbar
 
         private static Rect _window;
         private static Vector2 _scroll;
-        private static Vector2 _activeScroll;
+        private static Vector2 _detailsScroll;
         private static SelectorStyles _styles;
         private static bool _placed;
         private static string _error;
@@ -35,7 +34,7 @@ namespace Sydabex.ForsakenPowerHotbar
             VanillaPowerAvailability.Refresh(force: true);
             IsOpen = true;
             _error = null;
-            _activeScroll = Vector2.zero;
+            _detailsScroll = Vector2.zero;
             // Every Open that sets IsOpen pairs with exactly one ModalInput.Close in Close,
             // because both return early when the state already matches.
             ModalInput.Open();
@@ -159,10 +158,10 @@ namespace Sydabex.ForsakenPowerHotbar
         {
             string details = PowerText.SelectedDetails(Player.m_localPlayer);
             float contentHeight = _styles.Detail.CalcHeight(new GUIContent(details), inner - 18f);
-            const float viewportHeight = 112f;
+            const float maxViewportHeight = 112f;
             // Details box grows with the text up to 112 units, then scrolls.
-            float viewport = Mathf.Min(viewportHeight, contentHeight);
-            _activeScroll = GUI.BeginScrollView(new Rect(20f, 113f, inner, viewport), _activeScroll, new Rect(0f, 0f, inner - 18f, contentHeight));
+            float viewport = Mathf.Min(maxViewportHeight, contentHeight);
+            _detailsScroll = GUI.BeginScrollView(new Rect(20f, 113f, inner, viewport), _detailsScroll, new Rect(0f, 0f, inner - 18f, contentHeight));
             GUI.Label(new Rect(0f, 0f, inner - 18f, contentHeight), details, _styles.Detail);
             GUI.EndScrollView();
             return 113f + viewport;
@@ -203,7 +202,7 @@ namespace Sydabex.ForsakenPowerHotbar
                 {
                     // Details text changes with the new selection, so its scroll resets to the
                     // top.
-                    _activeScroll = Vector2.zero;
+                    _detailsScroll = Vector2.zero;
                     _error = null;
                 }
                 else
