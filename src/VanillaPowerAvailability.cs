@@ -202,12 +202,12 @@ namespace Sydabex.ForsakenPowerHotbar
                 if (zdo == null)
                     continue;
 
-                int prefab = zdo.GetPrefab();
-                StonePrefab sacrificialPrefab;
-                if (!StonePrefabsByHash.TryGetValue(prefab, out sacrificialPrefab) || !sacrificialPrefab.PowerIds.Contains(stonePower.Id))
+                int prefabHash = zdo.GetPrefab();
+                StonePrefab stonePrefab;
+                if (!StonePrefabsByHash.TryGetValue(prefabHash, out stonePrefab) || !stonePrefab.PowerIds.Contains(stonePower.Id))
                     continue;
 
-                sacrificialPrefab.KnownZdos.Add(zdo.m_uid);
+                stonePrefab.KnownZdos.Add(zdo.m_uid);
                 // Live stand state is read directly, ahead of the ZDO scan.
                 if (stand.HaveAttachment() && stand.GetAttachedItem() == stonePower.Trophy.GetStableHashCode())
                     AvailablePowerIds.Add(stonePower.Id);
